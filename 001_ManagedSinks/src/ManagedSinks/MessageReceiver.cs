@@ -63,7 +63,7 @@ namespace ManagedSinks
 				}
 				watcher.Path = installFolder;
 				watcher.NotifyFilter = NotifyFilters.LastWrite;
-				watcher.Filter = "config.xml";
+				watcher.Filter = "Config.xml";
 				
 				// Add event handlers.
 				watcher.Changed += new FileSystemEventHandler(OnConfigChanged);
