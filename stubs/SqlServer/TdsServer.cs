@@ -60,49 +60,56 @@ namespace SqlServerStandIn
 				BinaryReader reader = new BinaryReader(stream);
 				byte type;
 				byte[] message;
-				while ((message = ReadMessage(reader, out type)) != null)
+				try
 				{
-					MemoryStream reply = new MemoryStream();
-					BinaryWriter writer = new BinaryWriter(reply);
-					try
+					while ((message = ReadMessage(reader, out type)) != null)
 					{
-						switch (type)
+						MemoryStream reply = new MemoryStream();
+						BinaryWriter writer = new BinaryWriter(reply);
+						try
 						{
-							case 0x12:	// PRELOGIN: version, and encryption not supported
-								writer.Write(new byte[] { 0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 14, 0, 0, 0, 0, 0, 2 });
-								break;
-							case 0x10:	// LOGIN7
-								WriteLoginAck(writer);
-								break;
-							case 0x01:	// SQL batch: ALL_HEADERS, then the text
-								int headers = BitConverter.ToInt32(message, 0);
-								Execute(writer, Encoding.Unicode.GetString(message, headers, message.Length - headers), new List<SqliteParameter>());
-								break;
-							case 0x03:	// RPC
-								ExecuteRpc(writer, new BinaryReader(new MemoryStream(message)));
-								break;
-							default:
-								throw new NotSupportedException(string.Format("TDS message type {0} is not served.", type));
+							switch (type)
+							{
+								case 0x12:	// PRELOGIN: version, and encryption not supported
+									writer.Write(new byte[] { 0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 14, 0, 0, 0, 0, 0, 2 });
+									break;
+								case 0x10:	// LOGIN7
+									WriteLoginAck(writer);
+									break;
+								case 0x01:	// SQL batch: ALL_HEADERS, then the text
+									int headers = BitConverter.ToInt32(message, 0);
+									Execute(writer, Encoding.Unicode.GetString(message, headers, message.Length - headers), new List<SqliteParameter>());
+									break;
+								case 0x03:	// RPC
+									ExecuteRpc(writer, new BinaryReader(new MemoryStream(message)));
+									break;
+								default:
+									throw new NotSupportedException(string.Format("TDS message type {0} is not served.", type));
+							}
 						}
+						catch (System.Exception ex)
+						{
+							int number = 50000;
+							if (ex.Message.Contains("FOREIGN KEY"))
+							{
+								number = 547;
+							}
+							else if (ex.Message.Contains("UNIQUE") || ex.Message.Contains("PRIMARY KEY"))
+							{
+								number = 2627;
+							}
+							WriteError(writer, number, ex.Message);
+							WriteDone(writer, 2, 0);
+						}
+						byte[] payload = reply.ToArray();
+						int length = payload.Length + 8;
+						stream.Write(new byte[] { 4, 1, (byte)(length >> 8), (byte)length, 0, 0, 1, 0 }, 0, 8);
+						stream.Write(payload, 0, payload.Length);
 					}
-					catch (System.Exception ex)
-					{
-						int number = 50000;
-						if (ex.Message.Contains("FOREIGN KEY"))
-						{
-							number = 547;
-						}
-						else if (ex.Message.Contains("UNIQUE") || ex.Message.Contains("PRIMARY KEY"))
-						{
-							number = 2627;
-						}
-						WriteError(writer, number, ex.Message);
-						WriteDone(writer, 2, 0);
-					}
-					byte[] payload = reply.ToArray();
-					int length = payload.Length + 8;
-					stream.Write(new byte[] { 4, 1, (byte)(length >> 8), (byte)length, 0, 0, 1, 0 }, 0, 8);
-					stream.Write(payload, 0, payload.Length);
+				}
+				catch (IOException)
+				{
+					// the client has gone
 				}
 			}
 		}
