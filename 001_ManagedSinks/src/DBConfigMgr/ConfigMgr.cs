@@ -80,6 +80,7 @@ namespace DBConfigMgr
 			}
 			XmlWriterSettings settings = new XmlWriterSettings();
 			settings.Indent = true;
+			settings.IndentChars = "\t";
 			using (XmlWriter writer = XmlWriter.Create(configPath, settings))
 			{
 				writer.WriteStartElement("configuration");
