@@ -173,6 +173,18 @@ namespace BackEnd.Tests
 			Respond(message, "RCPT", "RCPT TO:<b@x.example>\r\n", "550 No such user");
 			Respond(message, "_EOD", "_EOD", "250 Queued");
 			Assert.Equal(new string[] { "Transmitted successfully", "Failed.  SMTP Status Code: 550" }, Deliveries("eod@x").Select(row => row[1]));
+
+			// A session whose address came from the fallback property, or that has none, is finalized too.
+			foreach (string ip in new string[] { "127.0.0.6", null })
+			{
+				session = new PropertyBag();
+				session[6] = ip;
+				message = Message("eod-" + ip + "@x", "s@x.example", Relayed, "a@x.example");
+				Respond(message, "EHLO", "EHLO", "");
+				Respond(message, "RCPT", "RCPT TO:<a@x.example>\r\n", "250 OK");
+				Respond(message, "_EOD", "_EOD", "250 Queued");
+				Assert.Equal(new string[] { "a@x.example", "Transmitted successfully", null, ip }, Deliveries("eod-" + ip + "@x").Single());
+			}
 		}
 
 		[Fact]

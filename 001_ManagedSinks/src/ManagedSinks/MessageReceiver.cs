@@ -397,7 +397,7 @@ namespace ManagedSinks
 			{
 				// Only rows still marked as a successful recipient are updated. Recipients already
 				// recorded as failed or delayed keep their status at end of data.
-				cmd.CommandText = "update deliverydetails set deliverystatus = @status, deliverynotes = @notes where messageid=@messageid and messagetime = @arrival and outgoingserverip = @ip and deliverystatus = 'Recipient transmitted successfully'";
+				cmd.CommandText = "update deliverydetails set deliverystatus = @status, deliverynotes = @notes where messageid=@messageid and messagetime = @arrival and (outgoingserverip = @ip or (outgoingserverip is null and @ip is null)) and deliverystatus = 'Recipient transmitted successfully'";
 
 
 				SqlParameter paramMessageID = new SqlParameter("@messageid", SqlDbType.VarChar, 150);
@@ -451,8 +451,7 @@ namespace ManagedSinks
 				SqlParameter paramOutgoingIP = new SqlParameter("@ip", SqlDbType.VarChar, 15);
 				cmd.Parameters.Add(paramOutgoingIP);
 
-				Microsoft.Exchange.Transport.EventWrappers.MailMsgPropertyBag propBag = new MailMsgPropertyBag(session);
-				string ip = propBag.Server_CATSchema;
+				string ip = sessionDict.GetIP(session);
 				if (ip == null)
 				{
 					paramOutgoingIP.Value = System.DBNull.Value;
