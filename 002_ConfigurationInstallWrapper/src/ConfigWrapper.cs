@@ -100,6 +100,10 @@ namespace ConfigurationInstallWrapper
 				// them as an install failure too.
 				throw new InstallException(ex.Message, ex);
 			}
+			finally
+			{
+				db.Dispose();
+			}
 
 			EventLog.WriteEntry("smtpanalyzer", "Leaving StartConfigTool");
 

@@ -998,6 +998,12 @@ namespace ManagedSinks
 			{
 
 
+				// SMTP commands are case-insensitive, and some clients put a space before the address.
+				if (rcptto.Substring(0,8).ToUpper() == "RCPT TO:")
+				{
+					rcptto = "RCPT TO:" + rcptto.Substring(8).TrimStart(' ');
+				}
+
 				// Any longer command not starting with "RCPT TO:<" throws, and the caller's catch
 				// logs it.
 				if (rcptto.Substring(0,9) != "RCPT TO:<")
