@@ -7,8 +7,8 @@ cd "$(dirname "$0")/../.."
 work=${BACKEND_WORK:-/tmp/backend}
 port=${BACKEND_PORT:-1433}
 mkdir -p "$work/install" "$work/eventlog"
-[ -f "$work/maillog.db" ] || sqlite3 "$work/maillog.db" < 001_ManagedSinks/Schema.sql
-sed "s/127.0.0.1,1433/127.0.0.1,$port/" 001_ManagedSinks/Config.xml > "$work/install/Config.xml"
+[ -f "$work/maillog.db" ] || sqlite3 "$work/maillog.db" < ManagedSinks/Schema.sql
+sed "s/127.0.0.1,1433/127.0.0.1,$port/" ManagedSinks/Config.xml > "$work/install/Config.xml"
 csharp -e "Microsoft.Win32.Registry.SetValue(@\"HKEY_LOCAL_MACHINE\\Software\\Norreto Enterprises\\SMTP Analyzer\", \"Installation Folder\", \"$work/install\");"
 mono stubs/SqlServer/bin/Debug/net48/SqlServer.exe "$port" "$work/maillog.db" &
 trap 'kill $!' EXIT
