@@ -54,18 +54,18 @@ namespace BackEnd.Tests
 		}
 	}
 
-	public class ByNameOrderer : ITestCaseOrderer
+	public class WrittenOrderer : ITestCaseOrderer
 	{
 		public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
 		{
-			return testCases.OrderBy(testCase => testCase.TestMethod.Method.Name, StringComparer.Ordinal);
+			return testCases.OrderBy(testCase => ((IReflectionMethodInfo)testCase.TestMethod.Method).MethodInfo.MetadataToken);
 		}
 	}
 
 	/// <summary>
-	/// The sink's jobs, called as the SMTP service calls it. Its state is static, so these run in the order of their names.
+	/// The sink's jobs, called as the SMTP service calls it. Its state is static, so these run in the order they are written.
 	/// </summary>
-	[TestCaseOrderer("BackEnd.Tests.ByNameOrderer", "Tests")]
+	[TestCaseOrderer("BackEnd.Tests.WrittenOrderer", "Tests")]
 	public class SinkTests : IClassFixture<SinkFixture>
 	{
 		private static string Relayed = "Received: from relay (relay [127.0.0.5]) by mx (Microsoft SMTPSVC) with TCP/IP id 1 for a@x.example; Thu, 5 May 2005 14:41:21 -0600\r\n";
@@ -127,7 +127,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void Job2_EhloInsertsTheMessageUnlessSmtpsvcReceivedIt()
+		public void EhloInsertsTheMessageUnlessSmtpsvcReceivedIt()
 		{
 			MailMsg message = Message("ehlo@x", "s@x.example", Relayed, "a@x.example", "b@y.example");
 			Respond(message, "EHLO", "EHLO", "");
@@ -139,7 +139,7 @@ namespace BackEnd.Tests
 			Assert.Empty(Rows("select * from SMTPLog where messageid = @id", "smtpsvc@x"));
 		}
 		[Fact]
-		public void Job3_RcptRecordsStatusAndNotesByReplyClass()
+		public void RcptRecordsStatusAndNotesByReplyClass()
 		{
 			MailMsg message = Message("rcpt@x", "s@x.example", Relayed, "a@x.example");
 			Respond(message, "EHLO", "EHLO", "");
@@ -157,7 +157,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void Job3b_RcptWithoutTheMessageRowInsertsItFirst()
+		public void RcptWithoutTheMessageRowInsertsItFirst()
 		{
 			Respond(Message("orphan@x", "s@x.example", Relayed, "a@x.example"), "RCPT", "RCPT TO:<a@x.example>\r\n", "250 OK");
 			Assert.Single(Rows("select * from SMTPLog where messageid = @id", "orphan@x"));
@@ -165,7 +165,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void Job4_EndOfDataFinalizesOnlyAcceptedRecipients()
+		public void EndOfDataFinalizesOnlyAcceptedRecipients()
 		{
 			MailMsg message = Message("eod@x", "s@x.example", Relayed, "a@x.example", "b@x.example");
 			Respond(message, "EHLO", "EHLO", "");
@@ -188,7 +188,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void Job5_AfterQuitTheSessionAddressIsForgotten()
+		public void AfterQuitTheSessionAddressIsForgotten()
 		{
 			MailMsg message = Message("quit@x", "s@x.example", Relayed, "a@x.example");
 			Respond(message, "EHLO", "EHLO", "");
@@ -198,7 +198,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void Job6_SubmissionInsertsOnlyMessagesWithoutAClass()
+		public void SubmissionInsertsOnlyMessagesWithoutAClass()
 		{
 			MailMsg classed = Message("classed@x", "s@x.example", "", "a@x.example");
 			classed["MsgClass"] = "IPM.Note";
@@ -210,7 +210,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void Job6b_PastTheTrialQuotaMessagesAreSkippedWithOneWarning()
+		public void PastTheTrialQuotaMessagesAreSkippedWithOneWarning()
 		{
 			for (int i = 0; i < 105; i++)
 			{
@@ -222,7 +222,7 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void Job7_AChangedConfigFileTurnsOnStoredHeaders()
+		public void AChangedConfigFileTurnsOnStoredHeaders()
 		{
 			fixture.WriteConfig("yes");
 			for (int wait = 0; wait < 100 && fixture.EventLogEntries("Config file changed.") == 0; wait++)
